@@ -2,7 +2,6 @@ using Veltenex.AGXAddons;
 using AGXUnity;
 using UnityEngine;
 using System;
-using TMPro;
 
 namespace VehicleDynamics.AGX
 {
@@ -663,6 +662,7 @@ namespace VehicleDynamics.AGX
             SetRightWheelSteer();
             SetLeftWheelLean();
             SetRightWheelLean();
+            SetLeftAndRightCylinderRanges();
             SetLeftLiftCylinder();
             SetRightLiftCylinder();
             SetDrawbarShift();
