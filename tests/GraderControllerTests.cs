@@ -10,7 +10,8 @@ using Xunit;
 
 public class GraderControllerTests
 {
-    // The joints that the control step drives, with each one's ...Mod.
+    // The joints that the control step drives, with each one's ...Mod: the first eleven by a command of their own,
+    // the bucket structure by the lift commands.
     private static readonly (string Field, float Mod)[] Actuators =
     {
         ("MoldboardTipPrismatic", 0.2f), ("MoldboardSideShiftPrismatic", 4f), ("CircleRotationHinge", 6f),
