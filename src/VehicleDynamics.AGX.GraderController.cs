@@ -183,7 +183,7 @@ namespace VehicleDynamics.AGX
         {
             get
             {
-                if (MoldboardTipPrismatic != null)
+                if (_moldboardTipHinge != null)
                 {
                     return -GetHingeDegrees(_moldboardTipHinge);
                 }
@@ -394,7 +394,7 @@ namespace VehicleDynamics.AGX
                 else
                     LockRightLiftCylinder();
 
-                if (DrawbarShiftHinge && _drawbarShift != 0)
+                if (DrawbarShiftPrismatic && _drawbarShift != 0)
                     SetDrawbarShift(_drawbarShift);
                 else
                     LockDrawbarShift();
@@ -464,8 +464,11 @@ namespace VehicleDynamics.AGX
         public void SetLeftLiftCylinder(float value)
         {
             _leftLiftCylinderLockController.Enable = false;
-            _drawbarShiftLockController.Enable = false;
-            _drawbarShiftSpeedController.LockAtZeroSpeed = false;
+            if (DrawbarShiftPrismatic)
+            {
+                _drawbarShiftLockController.Enable = false;
+                _drawbarShiftSpeedController.LockAtZeroSpeed = false;
+            }
             SetPrismaticSpeed(_leftLiftCylinderNativePrismatic, _leftLiftCylinderSpeedController, value, liftCylinderMod, RPMmod);
             _leftLiftCylinderActive = true;
         }
@@ -473,8 +476,11 @@ namespace VehicleDynamics.AGX
         public void SetRightLiftCylinder(float value)
         {
             _rightLiftCylinderLockController.Enable = false;
-            _drawbarShiftLockController.Enable = false;
-            _drawbarShiftSpeedController.LockAtZeroSpeed = false;
+            if (DrawbarShiftPrismatic)
+            {
+                _drawbarShiftLockController.Enable = false;
+                _drawbarShiftSpeedController.LockAtZeroSpeed = false;
+            }
             SetPrismaticSpeed(_rightLiftCylinderNativePrismatic, _rightLiftCylinderSpeedController, value, liftCylinderMod, RPMmod);
             _rightLiftCylinderActive = true;
         }
@@ -603,7 +609,7 @@ namespace VehicleDynamics.AGX
                 _rightLiftCylinderRangeController = RightLiftCylinderPrismatic.GetController<RangeController>(Constraint.ControllerType.Primary);
             }
 
-            if (DrawbarShiftHinge)
+            if (DrawbarShiftPrismatic)
             {
                 _drawbarShiftSpeedController = GetTargetSpeedController(DrawbarShiftPrismatic);
                 _drawbarShiftLockController = GetLockController(DrawbarShiftPrismatic);
@@ -683,14 +689,14 @@ namespace VehicleDynamics.AGX
             ResetConstraint(RightWheelLeanHinge, _rightWheelLeanSpeedController, _rightWheelLeanLockController);
             ResetConstraint(LeftLiftCylinderPrismatic, _leftLiftCylinderSpeedController, _leftLiftCylinderLockController);
             ResetConstraint(RightLiftCylinderPrismatic, _rightLiftCylinderSpeedController, _rightLiftCylinderLockController);
-            ResetConstraint(DrawbarShiftHinge, _drawbarShiftSpeedController, _drawbarShiftLockController);
+            ResetConstraint(DrawbarShiftPrismatic, _drawbarShiftSpeedController, _drawbarShiftLockController);
             ResetConstraint(BucketStructureRightPrismatic, _bucketStructureRightSpeedController, _bucketStructureRightLockController);
             ResetConstraint(BucketStructureLeftPrismatic, _bucketStructureLeftSpeedController, _bucketStructureLeftLockController);
         }
 
         private void LockMoldboardTip()
         {
-            if (_moldboardTipLockController.Enable)
+            if (!MoldboardTipPrismatic || _moldboardTipLockController.Enable)
                 return;
             LockConstraint(MoldboardTipPrismatic, _moldboardTipSpeedController, _moldboardTipLockController);
             _moldboardTipActive = false;
@@ -698,7 +704,7 @@ namespace VehicleDynamics.AGX
 
         private void LockMoldboardSideShift()
         {
-            if (_moldboardSideShiftLockController.Enable)
+            if (!MoldboardSideShiftPrismatic || _moldboardSideShiftLockController.Enable)
                 return;
             LockConstraint(MoldboardSideShiftPrismatic, _moldboardSideShiftSpeedController, _moldboardSideShiftLockController);
             _moldboardSideShiftActive = false;
@@ -706,7 +712,7 @@ namespace VehicleDynamics.AGX
 
         private void LockCircleRotation()
         {
-            if (_circleRotationLockController.Enable)
+            if (!CircleRotationHinge || _circleRotationLockController.Enable)
                 return;
             LockConstraint(CircleRotationHinge, _circleRotationSpeedController, _circleRotationLockController);
             _circleRotationActive = false;
@@ -714,7 +720,7 @@ namespace VehicleDynamics.AGX
 
         private void LockArticulationRotation()
         {
-            if (_articulationLockController.Enable)
+            if (!ArticulationHinge || _articulationLockController.Enable)
                 return;
             LockConstraint(ArticulationHinge, _articulationSpeedController, _articulationLockController);
             _articulationActive = false;
@@ -722,14 +728,14 @@ namespace VehicleDynamics.AGX
 
         private void LockLeftWheelSteer()
         {
-            if (_leftWheelSteerLockController.Enable)
+            if (!LeftWheelSteerHinge || _leftWheelSteerLockController.Enable)
                 return;
             LockConstraint(LeftWheelSteerHinge, _leftWheelSteerSpeedController, _leftWheelSteerLockController);
             _leftWheelSteerActive = false;
         }
         private void LockRightWheelSteer()
         {
-            if (_rightWheelSteerLockController.Enable)
+            if (!RightWheelSteerHinge || _rightWheelSteerLockController.Enable)
                 return;
             LockConstraint(RightWheelSteerHinge, _rightWheelSteerSpeedController, _rightWheelSteerLockController);
             _rightWheelSteerActive = false;
@@ -737,7 +743,7 @@ namespace VehicleDynamics.AGX
 
         private void LockLeftWheelLean()
         {
-            if (_leftWheelLeanLockController.Enable)
+            if (!LeftWheelLeanHinge || _leftWheelLeanLockController.Enable)
                 return;
             LockConstraint(LeftWheelLeanHinge, _leftWheelLeanSpeedController, _leftWheelLeanLockController);
             _leftWheelLeanActive = false;
@@ -745,7 +751,7 @@ namespace VehicleDynamics.AGX
 
         private void LockRightWheelLean()
         {
-            if (_rightWheelLeanLockController.Enable)
+            if (!RightWheelLeanHinge || _rightWheelLeanLockController.Enable)
                 return;
             LockConstraint(RightWheelLeanHinge, _rightWheelLeanSpeedController, _rightWheelLeanLockController);
             _rightWheelLeanActive = false;
@@ -753,7 +759,7 @@ namespace VehicleDynamics.AGX
 
         private void LockLeftLiftCylinder()
         {
-            if (_leftLiftCylinderLockController.Enable)
+            if (!LeftLiftCylinderPrismatic || _leftLiftCylinderLockController.Enable)
                 return;
             LockConstraint(LeftLiftCylinderPrismatic, _leftLiftCylinderSpeedController, _leftLiftCylinderLockController);
             _leftLiftCylinderActive = false;
@@ -761,7 +767,7 @@ namespace VehicleDynamics.AGX
 
         private void LockRightLiftCylinder()
         {
-            if (_rightLiftCylinderLockController.Enable)
+            if (!RightLiftCylinderPrismatic || _rightLiftCylinderLockController.Enable)
                 return;
             LockConstraint(RightLiftCylinderPrismatic, _rightLiftCylinderSpeedController, _rightLiftCylinderLockController);
             _rightLiftCylinderActive = false;
@@ -769,7 +775,7 @@ namespace VehicleDynamics.AGX
 
         private void LockDrawbarShift()
         {
-            if (_drawbarShiftLockController.Enable)
+            if (!DrawbarShiftPrismatic || _drawbarShiftLockController.Enable)
                 return;
             LockConstraint(DrawbarShiftPrismatic, _drawbarShiftSpeedController, _drawbarShiftLockController);
             _drawbarShiftActive = false;
@@ -777,7 +783,7 @@ namespace VehicleDynamics.AGX
 
         private void LockBucketStructureLeft()
         {
-            if (_bucketStructureLeftLockController.Enable)
+            if (!BucketStructureLeftPrismatic || _bucketStructureLeftLockController.Enable)
                 return;
             LockConstraint(BucketStructureLeftPrismatic, _bucketStructureLeftSpeedController, _bucketStructureLeftLockController);
             _bucketStructureLeftActive = false;
@@ -785,7 +791,7 @@ namespace VehicleDynamics.AGX
 
         private void LockBucketStructureRight()
         {
-            if (_bucketStructureRightLockController.Enable)
+            if (!BucketStructureRightPrismatic || _bucketStructureRightLockController.Enable)
                 return;
             LockConstraint(BucketStructureRightPrismatic, _bucketStructureRightSpeedController, _bucketStructureRightLockController);
             _bucketStructureRightActive = false;
@@ -845,7 +851,7 @@ namespace VehicleDynamics.AGX
 
             if (HasValue(NormalizedArticulationCmd) && !maxRange && !minRange)
                 SetArticulationRotation(NormalizedArticulationCmd);
-            else if(!NormalizedArticulationAutoCenterCmd)
+            else if(!NormalizedArticulationAutoCenterCmd && ArticulationHinge)
             {
                 _articulationLockController.Enable = false;
                 LockArticulationRotation();
@@ -905,7 +911,8 @@ namespace VehicleDynamics.AGX
                 SetLeftLiftCylinder(NormalizedLeftLiftCylinderCmd);
             else
             {
-                _drawbarShiftSpeedController.Enable = true;
+                if (DrawbarShiftPrismatic)
+                    _drawbarShiftSpeedController.Enable = true;
                 LockLeftLiftCylinder();
             }
         }
@@ -919,13 +926,16 @@ namespace VehicleDynamics.AGX
                 SetRightLiftCylinder(NormalizedRightLiftCylinderCmd);
             else
             {
-                _drawbarShiftSpeedController.Enable = true;
+                if (DrawbarShiftPrismatic)
+                    _drawbarShiftSpeedController.Enable = true;
                 LockRightLiftCylinder();
             }
         }
 
         private void SetLeftAndRightCylinderRanges()
         {
+            if (!BucketStructureRightPrismatic || !LeftLiftCylinderPrismatic || !RightLiftCylinderPrismatic)
+                return;
             bool bucketStructureAngleOutOfRange = !IsAlmostMinOrMax(BucketStructureRightPrismatic.GetCurrentAngle(), _bucketStructureRightRangeController.Range);
 
             _rightLiftCylinderRangeController.Range = bucketStructureAngleOutOfRange ? _originalLiftCylinderRange : _upperBoundRange;
@@ -1035,7 +1045,7 @@ namespace VehicleDynamics.AGX
 
         private bool IsDrawbarShift()
         {
-            return IsConstraintInRange(DrawbarShiftHinge, _drawbarShiftRangeController);
+            return IsConstraintInRange(DrawbarShiftPrismatic, _drawbarShiftRangeController);
         }
 
         private void EnableAutoCenter(bool value)
