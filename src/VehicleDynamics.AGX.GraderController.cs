@@ -1013,37 +1013,37 @@ namespace VehicleDynamics.AGX
         {
             return IsConstraintInRange(ArticulationHinge,_articulationRangeController);
         }
-        private bool IsLeftWheelSteer()
+        private bool IsLeftWheelSteerInRange()
         {
             return IsConstraintInRange(LeftWheelSteerHinge, _leftWheelSteerRangeController);
         }
 
-        private bool IsRightWheelSteer()
+        private bool IsRightWheelSteerInRange()
         {
             return IsConstraintInRange(RightWheelSteerHinge, _rightWheelSteerRangeController);
         }
 
-        private bool IsLeftWheelLean()
+        private bool IsLeftWheelLeanInRange()
         {
             return IsConstraintInRange(LeftWheelLeanHinge, _leftWheelLeanRangeController);
         }
 
-        private bool IsRightWheelLean()
+        private bool IsRightWheelLeanInRange()
         {
             return IsConstraintInRange(RightWheelLeanHinge, _rightWheelLeanRangeController);
         }
 
-        private bool IsLeftLiftCylinder()
+        private bool IsLeftLiftCylinderInRange()
         {
             return IsConstraintInRange(LeftLiftCylinderPrismatic, _leftLiftCylinderRangeController);
         }
 
-        private bool IsRightLiftCylinder()
+        private bool IsRightLiftCylinderInRange()
         {
             return IsConstraintInRange(RightLiftCylinderPrismatic, _rightLiftCylinderRangeController);
         }
 
-        private bool IsDrawbarShift()
+        private bool IsDrawbarShiftInRange()
         {
             return IsConstraintInRange(DrawbarShiftPrismatic, _drawbarShiftRangeController);
         }
