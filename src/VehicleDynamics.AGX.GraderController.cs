@@ -1066,33 +1066,33 @@ namespace VehicleDynamics.AGX
 
         public bool IsCircleRotationOnMaxRangeAndCloseToLadder()
         {
-            var distanceZero = CheckDistance();
-            return (IsConstraintOnMaxRange(CircleRotationHinge, 1f, _circleRotationRangeController) || IsConstraintOnMinRange(CircleRotationHinge, -1f, _circleRotationRangeController)) && distanceZero == 0;
+            var closest = CheckDistance();
+            return (IsConstraintOnMaxRange(CircleRotationHinge, 1f, _circleRotationRangeController) || IsConstraintOnMinRange(CircleRotationHinge, -1f, _circleRotationRangeController)) && closest == 0;
         }
 
         public bool IsCircleRotationOnMaxRangeAndCloseToWheel()
         {
-            var distanceOne = CheckDistance();
-            return (IsConstraintOnMaxRange(CircleRotationHinge, 1f, _circleRotationRangeController) || IsConstraintOnMinRange(CircleRotationHinge, -1f, _circleRotationRangeController)) && distanceOne == 1;
+            var closest = CheckDistance();
+            return (IsConstraintOnMaxRange(CircleRotationHinge, 1f, _circleRotationRangeController) || IsConstraintOnMinRange(CircleRotationHinge, -1f, _circleRotationRangeController)) && closest == 1;
         }
         #endregion
 
         public float CheckDistance()
         {
-            var distance0 = Vector3.Distance(leftBucketPivot.position, leftCabinPivot.position);
-            var distance1 = Vector3.Distance(leftBucketPivot.position, leftFrontWheel.position);
-            var distance2 = Vector3.Distance(rightBucketPivot.position, rightCabinPivot.position);
-            var distance3 = Vector3.Distance(rightBucketPivot.position, rightFrontWheel.position);
+            var leftCabinDistance = Vector3.Distance(leftBucketPivot.position, leftCabinPivot.position);
+            var leftWheelDistance = Vector3.Distance(leftBucketPivot.position, leftFrontWheel.position);
+            var rightCabinDistance = Vector3.Distance(rightBucketPivot.position, rightCabinPivot.position);
+            var rightWheelDistance = Vector3.Distance(rightBucketPivot.position, rightFrontWheel.position);
 
-            var minDistance = Mathf.Min(distance0, distance1, distance2, distance3);
+            var minDistance = Mathf.Min(leftCabinDistance, leftWheelDistance, rightCabinDistance, rightWheelDistance);
 
-            if (minDistance == distance0)
+            if (minDistance == leftCabinDistance)
                 return 0;
-            else if (minDistance == distance1)
+            else if (minDistance == leftWheelDistance)
                 return 1;
-            else if (minDistance == distance2)
+            else if (minDistance == rightCabinDistance)
                 return 0;
-            else if (minDistance == distance3)
+            else if (minDistance == rightWheelDistance)
                 return 1;
             else
                 return 0;
