@@ -67,7 +67,7 @@ namespace VehicleDynamics.AGX
 
         #endregion
 
-        #region CONTSTRAINTS
+        #region CONSTRAINTS
 
         [SerializeField] private Constraint MoldboardTipPrismatic;
         [SerializeField] private Constraint MoldboardSideShiftPrismatic;
