@@ -85,7 +85,7 @@ namespace AGXUnity
         public static Constraint Create(ConstraintType type)
         {
             var constraint = new GameObject(type.ToString()).AddComponent<Constraint>();
-            constraint.Native = type == ConstraintType.Hinge ? new agx.Hinge() : (agx.Constraint)new agx.Prismatic();
+            constraint.Native = type == ConstraintType.Hinge ? new agx.Hinge() : new agx.Prismatic();
             Simulation.Instance.Add(constraint);
             return constraint;
         }
